@@ -10,6 +10,17 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 
 namespace HamsterClient {
+    public sealed class BlueStacksInstance {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public int Port { get; set; }
+        public string Serial { get; set; }
+        public bool Running { get; set; }
+    }
+    public sealed class DiscoveryResult {
+        public string AdbPath { get; set; }
+        public List<BlueStacksInstance> Devices { get; set; }
+    }
     public static class BlueStacksDiscovery {
         public static List<BlueStacksInstance> ParseInstances(string text, ISet<string> running) {
             // Instance ids compare case-insensitively, but property names must match exactly.

@@ -1,8 +1,13 @@
+using System;
+
 namespace HamsterClient
 {
     internal static class BuildConfig
     {
-        internal const string ManifestUrl = "https://203.0.113.45/stable/release.json";
+        /// <summary>
+        /// HAMSTER_MANIFEST_URL, when set, replaces the built-in address; it is read each time.
+        /// </summary>
+        internal static string ManifestUrl { get { return Environment.GetEnvironmentVariable("HAMSTER_MANIFEST_URL") ?? "https://203.0.113.45/stable/release.json"; } }
         /// <summary>
         /// RSA public key in XML form, used to verify signed releases.
         /// </summary>

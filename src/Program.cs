@@ -23,7 +23,7 @@ namespace HamsterClient
                     var state = ClientState.Load(home);
                     // The subscription is checked before current.json is read, so an expired or
                     // foreign entitlement never reaches the bot start.
-                    Entitlement.Check(state.entitlement, state.entitlementSignature, "<RSAKeyValue><Modulus>tstKh44agQBF4uyfqONBLBzA+CeAZ5KKotc92iv1NovM98yBodk3D75l0TZOeg0Ut0r2nTt21M78I+r1cIYvN6hizlRGWv9mKf6OiZPisfWIMOZRf1ycvmCE6fv2qVdqLk7UwXMI34ad6AjcCJgFuMbcjG9XAq9b/7P1jYC5bOahFbdXT5dGeoI4DRRp5RRoAzMZSZu0KGdPZlOntp8lrjJQW9hQlg8n1PinGtY8B5ZWMpRQ3eXSGT9FS6/iOEToll3aFp/3igbMlDX/6v1LWtdTnDCOuyOZABxdI9qgJP8fFPKAnJwhqdUJPhG5pn5Kuvcm9g+vNGI0v2kSbsW7C5OlhzttC3JUhsFufmWNPodVbXbECN47LRyvQb9+qZA+a/PGKKyNJQvSKBwqVIYBl9ox1TFZYM3YsjWyY9rMpO94c2x1B0ZHR/SqNkRTBfrL7/wB75lNopyDpn7hCoDgeoKTKe2GcVuAAcC8BVBgAanZtY7CrPGbXW8SAn2QhVGF</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", state.installation, DateTimeOffset.UtcNow);
+                    Entitlement.Check(state.entitlement, state.entitlementSignature, BuildConfig.PublicKey, state.installation, DateTimeOffset.UtcNow);
                     var installed = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Installed>(File.ReadAllText(Path.Combine(home, "data", "current.json")));
                     // The id must be 24 lowercase hex characters, the length Deploy cuts from the
                     // manifest hash, so it cannot carry separators or "..".
@@ -49,7 +49,7 @@ namespace HamsterClient
                 {
                     var state = ClientState.Load(Path.GetFullPath(args[2]));
                     Entitlement.Check(state.entitlement, state.entitlementSignature,
-                        "<RSAKeyValue><Modulus>tstKh44agQBF4uyfqONBLBzA+CeAZ5KKotc92iv1NovM98yBodk3D75l0TZOeg0Ut0r2nTt21M78I+r1cIYvN6hizlRGWv9mKf6OiZPisfWIMOZRf1ycvmCE6fv2qVdqLk7UwXMI34ad6AjcCJgFuMbcjG9XAq9b/7P1jYC5bOahFbdXT5dGeoI4DRRp5RRoAzMZSZu0KGdPZlOntp8lrjJQW9hQlg8n1PinGtY8B5ZWMpRQ3eXSGT9FS6/iOEToll3aFp/3igbMlDX/6v1LWtdTnDCOuyOZABxdI9qgJP8fFPKAnJwhqdUJPhG5pn5Kuvcm9g+vNGI0v2kSbsW7C5OlhzttC3JUhsFufmWNPodVbXbECN47LRyvQb9+qZA+a/PGKKyNJQvSKBwqVIYBl9ox1TFZYM3YsjWyY9rMpO94c2x1B0ZHR/SqNkRTBfrL7/wB75lNopyDpn7hCoDgeoKTKe2GcVuAAcC8BVBgAanZtY7CrPGbXW8SAn2QhVGF</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", state.installation, DateTimeOffset.UtcNow);
+                        BuildConfig.PublicKey, state.installation, DateTimeOffset.UtcNow);
                     Environment.ExitCode = 0;
                 }
                 catch (Exception) { Environment.ExitCode = 3; }
@@ -58,7 +58,7 @@ namespace HamsterClient
             // TLS 1.2 is set before every mode below that may use the network; the two modes above
             // do no network I/O.
             ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
-            TlsTrust.Configure("");
+            TlsTrust.Configure(BuildConfig.RootCertificate);
             if (args.Length == 3 && args[0] == "--discover" && args[1] == "--home")
             {
                 System.Windows.Forms.Application.EnableVisualStyles();
@@ -110,12 +110,12 @@ namespace HamsterClient
                     using (var handler = new HttpClientHandler { AllowAutoRedirect = false })
                     using (var client = new System.Net.Http.HttpClient(handler) { Timeout = TimeSpan.FromSeconds(12) })
                     {
-                        var origin = Trust.Https("https://203.0.113.10/stable/release.json").GetLeftPart(System.UriPartial.Authority);
+                        var origin = Trust.Https(BuildConfig.ManifestUrl).GetLeftPart(System.UriPartial.Authority);
                         var bytes = client.GetByteArrayAsync(origin + "/channel.json").GetAwaiter().GetResult();
                         var sig = client.GetStringAsync(origin + "/channel.json.sig").GetAwaiter().GetResult().Trim();
                         // Minimum 0 accepts any sequence; the probe checks only signature, schema,
                         // expiry and sources. Failures go to stderr with exit code 4.
-                        Discovery.Verify(bytes, sig, "<RSAKeyValue><Modulus>tstKh44agQBF4uyfqONBLBzA+CeAZ5KKotc92iv1NovM98yBodk3D75l0TZOeg0Ut0r2nTt21M78I+r1cIYvN6hizlRGWv9mKf6OiZPisfWIMOZRf1ycvmCE6fv2qVdqLk7UwXMI34ad6AjcCJgFuMbcjG9XAq9b/7P1jYC5bOahFbdXT5dGeoI4DRRp5RRoAzMZSZu0KGdPZlOntp8lrjJQW9hQlg8n1PinGtY8B5ZWMpRQ3eXSGT9FS6/iOEToll3aFp/3igbMlDX/6v1LWtdTnDCOuyOZABxdI9qgJP8fFPKAnJwhqdUJPhG5pn5Kuvcm9g+vNGI0v2kSbsW7C5OlhzttC3JUhsFufmWNPodVbXbECN47LRyvQb9+qZA+a/PGKKyNJQvSKBwqVIYBl9ox1TFZYM3YsjWyY9rMpO94c2x1B0ZHR/SqNkRTBfrL7/wB75lNopyDpn7hCoDgeoKTKe2GcVuAAcC8BVBgAanZtY7CrPGbXW8SAn2QhVGF</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>", 0, DateTimeOffset.UtcNow);
+                        Discovery.Verify(bytes, sig, BuildConfig.PublicKey, 0, DateTimeOffset.UtcNow);
                     }
                     Environment.ExitCode = 0;
                 }

@@ -272,7 +272,7 @@ namespace HamsterClient
             try
             {
                 if (clientState == null) { throw new InvalidDataException("Настройки недоступны."); }
-                Uri releaseUri = Trust.Https("https://203.0.113.10/stable/release.json");
+                Uri releaseUri = Trust.Https(BuildConfig.ManifestUrl);
                 // A query would be lost when the .sig address is built from this one, so none is
                 // allowed.
                 if (releaseUri.Query != "") { throw new InvalidDataException("Адрес manifest должен быть без query."); }
@@ -292,7 +292,7 @@ namespace HamsterClient
                             // The cached channel is re-verified against the stored sequence; any
                             // failure is ignored and the built-in server below remains as
                             // fallback.
-                            var update = Discovery.Verify(Convert.FromBase64String(clientState.channelBytes), clientState.channelSignature, PublicKeyXml, clientState.channelSequence, DateTimeOffset.UtcNow, true);
+                            var update = Discovery.Verify(Convert.FromBase64String(clientState.channelBytes), clientState.channelSignature, BuildConfig.PublicKey, clientState.channelSequence, DateTimeOffset.UtcNow, true);
                             sources.AddRange(update.sources);
                         }
                         catch (Exception) { }
@@ -311,7 +311,7 @@ namespace HamsterClient
                             byte[] raw = await Fetch(release, Trust.Https(source + "/channel.json"), 32768, token);
                             byte[] signature = await Fetch(release, Trust.Https(source + "/channel.json.sig"), 1024, token);
                             string text = System.Text.Encoding.ASCII.GetString(signature).Trim();
-                            newChannel = Discovery.Verify(raw, text, PublicKeyXml, clientState.channelSequence, DateTimeOffset.UtcNow, false);
+                            newChannel = Discovery.Verify(raw, text, BuildConfig.PublicKey, clientState.channelSequence, DateTimeOffset.UtcNow, false);
                             clientState.channelSequence = newChannel.sequence;
                             clientState.channelBytes = Convert.ToBase64String(raw);
                             clientState.channelSignature = text;
@@ -364,7 +364,7 @@ namespace HamsterClient
                                     if (response == null || response.token == null || !Regex.IsMatch(response.token, "\\A[A-Za-z0-9_-]{43}\\z")) { throw new InvalidDataException(); }
                                     // The entitlement is checked before anything from the response
                                     // is stored.
-                                    Entitlement.Check(response.entitlement, response.signature, PublicKeyXml, clientState.installation, DateTimeOffset.UtcNow);
+                                    Entitlement.Check(response.entitlement, response.signature, BuildConfig.PublicKey, clientState.installation, DateTimeOffset.UtcNow);
                                     clientState.entitlement = response.entitlement;
                                     clientState.entitlementSignature = response.signature;
                                     clientState.license = license.Text.Trim().ToUpperInvariant();
@@ -388,7 +388,7 @@ namespace HamsterClient
                     failure = "Подпись или срок выпуска не прошли проверку. Проверьте часы Windows; автору может потребоваться перепубликовать выпуск.";
                     // Minimum accepted sequence is at least 1: with installedSequence 0 the floor
                     // is 1, with 7 it is 7.
-                    candidate = Trust.Verify(signatureBytes, json, PublicKeyXml, releaseUri, Math.Max(1, clientState.installedSequence), DateTimeOffset.UtcNow);
+                    candidate = Trust.Verify(signatureBytes, json, BuildConfig.PublicKey, releaseUri, Math.Max(BuildConfig.MinimumSequence, clientState.installedSequence), DateTimeOffset.UtcNow);
                     clientState.license = license.Text.Trim().ToUpperInvariant();
                     clientState.automatic = automatic.Checked;
                     clientState.Save(stateHome);

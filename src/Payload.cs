@@ -56,7 +56,7 @@ namespace HamsterClient
             string full = Path.GetFullPath(Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar)));
             // The trailing separator keeps a sibling such as "home2" from passing as inside
             // "home".
-            if (!full.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", System.StringComparison.OrdinalIgnoreCase))
+            if (!full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, System.StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Путь выходит за папку клиента.");
             NoLinks(Path.GetDirectoryName(full));
             if (File.Exists(full) && (File.GetAttributes(full) & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException("Файл является ссылкой.");

@@ -39,6 +39,7 @@ namespace HamsterClient
         string package, sessionFolder;
         Release verified;
         bool installing;
+        readonly bool homeChosen;
 
         public bool Automatic { get { return automatic.Checked; } set { automatic.Checked = value; } }
         public bool SyncSucceeded { get; private set; }
@@ -71,6 +72,7 @@ namespace HamsterClient
             browse.Text = "Выбрать…";
             // The folder can only be changed when the caller did not choose one.
             browse.Enabled = (selectedHome == null);
+            homeChosen = selectedHome != null;
             automatic.SetBounds(24, 368, 660, 28);
             automatic.Text = "Проверять и устанавливать обновления автоматически";
             automatic.Checked = true;
@@ -445,10 +447,10 @@ namespace HamsterClient
             finally
             {
                 // browse stays disabled once the folder has an installation, keeping stateHome
-                // fixed.
+                // fixed, and for a folder the caller chose.
                 if (operation != null) { operation.Dispose(); operation = null; }
                 download.Enabled = true; license.Enabled = true;
-                browse.Enabled = !File.Exists(Path.Combine(stateHome, "data", "current.json"));
+                browse.Enabled = !homeChosen && !File.Exists(Path.Combine(stateHome, "data", "current.json"));
                 cancel.Enabled = false;
             }
             // Runs outside the try, after operation is null, because Install returns immediately

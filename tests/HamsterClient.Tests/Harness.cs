@@ -59,7 +59,7 @@ namespace HamsterClient.Tests
             return path;
         }
 
-        /// <summary>Points the wizard of this client folder at an ADB that lists one local window.</summary>
+        /// <summary>Points the wizard of this client folder at an ADB script of the test's.</summary>
         public static void SavedAdb(string home, string body)
         {
             string adb = Script(Path.Combine(Temp(), "adb.exe"), body);

@@ -55,6 +55,11 @@ namespace HamsterClient.Tests
         public static string Script(string path, string body)
         {
             File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+            return Executable(path);
+        }
+
+        public static string Executable(string path)
+        {
             Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
             return path;
         }

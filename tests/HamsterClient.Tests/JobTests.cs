@@ -133,7 +133,7 @@ namespace HamsterClient.Tests
             string home = Temp(), record = Path.Combine(Temp(), "bot.txt");
             byte[] manifest;
             string version = Payload.Deploy(home, Zip(Bot("echo \"$HAMSTER_BOT_HOME|$HAMSTER_BOT_CODE_ROOT|$HAMSTER_CONNECTION_VERIFIED\" > '" + record + "'"), out manifest), manifest);
-            System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(version, "HamsterBot.exe") + "\"").WaitForExit();
+            Executable(Path.Combine(version, "HamsterBot.exe"));
             SavedAdb(home, OneWindow);
             using (var window = new SetupWindow(home))
             using (var answer = new Timer { Interval = 50 })

@@ -57,7 +57,8 @@ namespace HamsterClient
                 if (File.Exists(saved)) { new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(File.ReadAllText(saved)).TryGetValue("adb", out preferredAdb); }
             }
             catch (Exception) { }
-            windows.SelectedIndexChanged += delegate { done.Enabled = again.Enabled && windows.SelectedIndex >= 0; };
+            // The list is emptied while a search runs, so a selection only exists between searches.
+            windows.SelectedIndexChanged += delegate { done.Enabled = windows.SelectedIndex >= 0; };
             choose.Click += async delegate
             {
                 using (OpenFileDialog dialog = new OpenFileDialog())

@@ -119,50 +119,62 @@ namespace HamsterClient
             string staging = Path.Combine(home, "staging", "install-" + Guid.NewGuid().ToString("N"));
             string target = Path.Combine(home, "versions", id);
             Directory.CreateDirectory(staging);
-            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            long total = 0;
-            using (var zip = new ZipArchive(archive, ZipArchiveMode.Read, true))
+            try
             {
-                foreach (ZipArchiveEntry entry in zip.Entries)
+                var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                long total = 0;
+                using (var zip = new ZipArchive(archive, ZipArchiveMode.Read, true))
                 {
-                    string expected;
-                    // Each entry must appear once and be listed. Unix mode 0xA000 in the high
-                    // attribute bits marks a symlink. Each entry is capped at 2 GiB and the
-                    // running total at 4 GiB.
-                    if (!seen.Add(entry.FullName) || !manifest.files.TryGetValue(entry.FullName, out expected)
-                        || ((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000 || entry.Length < 0 || entry.Length > 2147483648L)
-                        throw new InvalidDataException("Неверный состав архива.");
-                    total += entry.Length;
-                    if (total > 4294967296L) throw new InvalidDataException("Архив слишком большой.");
-                    string path = SafePath(staging, entry.FullName);
-                    Directory.CreateDirectory(Path.GetDirectoryName(path));
-                    using (var input = entry.Open())
-                    using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                    foreach (ZipArchiveEntry entry in zip.Entries)
                     {
-                        byte[] buffer = new byte[65536];
-                        int read;
-                        long written = 0;
-                        while ((read = input.Read(buffer, 0, buffer.Length)) != 0)
+                        string expected;
+                        // Each entry must appear once and be listed. Unix mode 0xA000 in the high
+                        // attribute bits marks a symlink. Each entry is capped at 2 GiB and the
+                        // running total at 4 GiB.
+                        if (!seen.Add(entry.FullName) || !manifest.files.TryGetValue(entry.FullName, out expected)
+                            || ((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000 || entry.Length < 0 || entry.Length > 2147483648L)
+                            throw new InvalidDataException("Неверный состав архива.");
+                        total += entry.Length;
+                        if (total > 4294967296L) throw new InvalidDataException("Архив слишком большой.");
+                        string path = SafePath(staging, entry.FullName);
+                        Directory.CreateDirectory(Path.GetDirectoryName(path));
+                        using (var input = entry.Open())
+                        using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                         {
-                            written += read;
-                            // The declared length is enforced while streaming and is not just
-                            // trusted.
-                            if (written > entry.Length) throw new InvalidDataException("Превышен размер распаковки.");
-                            output.Write(buffer, 0, read);
+                            byte[] buffer = new byte[65536];
+                            int read;
+                            long written = 0;
+                            while ((read = input.Read(buffer, 0, buffer.Length)) != 0)
+                            {
+                                written += read;
+                                // The declared length is enforced while streaming and is not just
+                                // trusted.
+                                if (written > entry.Length) throw new InvalidDataException("Превышен размер распаковки.");
+                                output.Write(buffer, 0, read);
+                            }
+                            if (written != entry.Length) throw new InvalidDataException("Файл распакован не полностью.");
                         }
-                        if (written != entry.Length) throw new InvalidDataException("Файл распакован не полностью.");
+                        using (var stream = File.OpenRead(path)) if (Hash(stream) != expected) throw new InvalidDataException("Hash распакованного файла не совпадает.");
                     }
-                    using (var stream = File.OpenRead(path)) if (Hash(stream) != expected) throw new InvalidDataException("Hash распакованного файла не совпадает.");
                 }
+                // Every manifest file must have come from the archive.
+                if (seen.Count != manifest.files.Count) throw new InvalidDataException("Не все файлы присутствуют.");
+                File.WriteAllBytes(Path.Combine(staging, "payload-manifest.json"), manifestBytes);
+                // The manifest is written first so the file count inside Validate matches.
+                Validate(staging);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                if (Directory.Exists(target)) Validate(target);                 // identical files may already exist
+                else Directory.Move(staging, target);
             }
-            // Every manifest file must have come from the archive.
-            if (seen.Count != manifest.files.Count) throw new InvalidDataException("Не все файлы присутствуют.");
-            File.WriteAllBytes(Path.Combine(staging, "payload-manifest.json"), manifestBytes);
-            // The manifest is written first so the file count inside Validate matches.
-            Validate(staging);
-            Directory.CreateDirectory(Path.GetDirectoryName(target));
-            if (Directory.Exists(target)) Validate(target);                 // identical files may already exist
-            else Directory.Move(staging, target);
+            // The staging copy is removed unless it became the version folder, that is when the
+            // version was already there or extraction failed; a copy that cannot be removed now
+            // does not fail the deploy.
+            finally
+            {
+                try { if (Directory.Exists(staging)) Directory.Delete(staging, true); }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+            }
             string state = Path.Combine(home, "data");
             Directory.CreateDirectory(state);
             string current = Path.Combine(state, "current.json");

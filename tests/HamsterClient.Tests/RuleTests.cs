@@ -190,6 +190,8 @@ namespace HamsterClient.Tests
             string a = Payload.Deploy(home, Zip(Bot(), out first), first);
             string b = Payload.Deploy(home, Zip(Bot("echo 2"), out second, "2.0"), second);
             Payload.Deploy(home, Zip(Bot("echo 2"), out second, "2.0"), second);
+            // The copy extracted for a version that was already there is not left behind.
+            Assert.Empty(Directory.GetDirectories(Path.Combine(home, "staging")));
             Payload.Validate(a);
             Assert.Equal("#!/bin/sh\necho 2\n", File.ReadAllText(Path.Combine(b, "HamsterBot.exe")));
             var current = new JavaScriptSerializer().Deserialize<Installed>(File.ReadAllText(Path.Combine(home, "data", "current.json")));
@@ -236,7 +238,9 @@ namespace HamsterClient.Tests
             var files = Bot();
             var zip = Zip(files, out manifest);
             files.Add("extra.txt", "");
-            Assert.Equal("Неверный состав архива.", Assert.Throws<InvalidDataException>(() => Payload.Deploy(Temp(), Zip(files, out _), manifest)).Message);
+            string failed = Temp();
+            Assert.Equal("Неверный состав архива.", Assert.Throws<InvalidDataException>(() => Payload.Deploy(failed, Zip(files, out _), manifest)).Message);
+            Assert.Empty(Directory.GetDirectories(Path.Combine(failed, "staging")));
             // The declared size in the central directory says one byte less than the entry holds.
             byte[] bytes = zip.ToArray();
             int central = Enumerable.Range(0, bytes.Length - 4).First(i => BitConverter.ToUInt32(bytes, i) == 0x02014b50);

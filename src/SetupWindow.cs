@@ -162,11 +162,11 @@ namespace HamsterClient
         }
 
         /// <summary>
-        /// Strips double quotes and trailing backslashes so the path stays one argument: a trailing
-        /// backslash before the closing quote would escape it under Windows command-line parsing,
-        /// so C:\Data\ becomes "C:\Data".
+        /// Strips double quotes and doubles trailing backslashes so the path stays one argument: a
+        /// single backslash before the closing quote would escape it under Windows command-line
+        /// parsing, so C:\ becomes "C:\\", which still reads as C:\.
         /// </summary>
-        static string Quote(string value) { return "\"" + value.Replace("\"", "").TrimEnd('\\') + "\""; }
+        static string Quote(string value) { value = value.Replace("\"", ""); return "\"" + value + new string('\\', value.Length - value.TrimEnd('\\').Length) + "\""; }
 
         void LaunchBot()
         {
@@ -462,9 +462,9 @@ namespace HamsterClient
         {
             if (installing || operation != null) { return; }
             installing = true;
+            System.Diagnostics.Process process = null;
             try
             {
-                System.Diagnostics.Process process = null;
                 if (verified == null || package == null) { throw new InvalidDataException(); }
                 // Time may pass between download and install, so the signed expiry is checked
                 // again here.
@@ -496,7 +496,7 @@ namespace HamsterClient
                 download.Enabled = true;
             }
             catch (Exception) { install.Enabled = false; status.Text = "Установщик изменён или запуск не разрешён. Установка не подтверждена."; }
-            finally { installing = false; download.Enabled = true; }
+            finally { installing = false; download.Enabled = true; if (process != null) { process.Dispose(); } }
         }
     }
 }

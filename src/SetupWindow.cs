@@ -326,8 +326,8 @@ namespace HamsterClient
                     failure = "Не удалось сохранить данные в выбранной папке. Проверьте права записи и свободное место.";
                     clientState.Save(stateHome);
 
-                    byte[] signatureBytes = null;
-                    string json = null;
+                    byte[] releaseBytes = null;
+                    string releaseSignature = null;
                     failure = "Не удалось активировать ключ или получить выпуск. Проверьте лицензию и наличие опубликованного пакета у автора.";
                     foreach (string source in newChannel.sources)
                     {
@@ -375,22 +375,18 @@ namespace HamsterClient
                                 }
                             }
                             releaseUri = Trust.Https(source + "/stable/release.json");
-                            byte[] raw = await Fetch(release, releaseUri, 32768, token);
-                            // From here signatureBytes holds the release.json body and json holds
-                            // the trimmed .sig text; Trust.Verify receives them in that order.
-                            signatureBytes = raw;
-                            string text = Encoding.ASCII.GetString(await Fetch(release, new Uri(releaseUri.AbsoluteUri + ".sig"), 1024, token)).Trim();
-                            json = text;
+                            releaseBytes = await Fetch(release, releaseUri, 32768, token);
+                            releaseSignature = Encoding.ASCII.GetString(await Fetch(release, new Uri(releaseUri.AbsoluteUri + ".sig"), 1024, token)).Trim();
                             break;
                         }
-                        catch (OperationCanceledException) { if (token.IsCancellationRequested) { throw; } signatureBytes = null; }
-                        catch (Exception) { signatureBytes = null; }
+                        catch (OperationCanceledException) { if (token.IsCancellationRequested) { throw; } releaseBytes = null; }
+                        catch (Exception) { releaseBytes = null; }
                     }
-                    if (signatureBytes == null) { throw new InvalidDataException("Нет доступа к выпуску."); }
+                    if (releaseBytes == null) { throw new InvalidDataException("Нет доступа к выпуску."); }
                     failure = "Подпись или срок выпуска не прошли проверку. Проверьте часы Windows; автору может потребоваться перепубликовать выпуск.";
                     // Minimum accepted sequence is at least 1: with installedSequence 0 the floor
                     // is 1, with 7 it is 7.
-                    candidate = Trust.Verify(signatureBytes, json, BuildConfig.PublicKey, releaseUri, Math.Max(BuildConfig.MinimumSequence, clientState.installedSequence), DateTimeOffset.UtcNow);
+                    candidate = Trust.Verify(releaseBytes, releaseSignature, BuildConfig.PublicKey, releaseUri, Math.Max(BuildConfig.MinimumSequence, clientState.installedSequence), DateTimeOffset.UtcNow);
                     clientState.license = license.Text.Trim().ToUpperInvariant();
                     clientState.automatic = automatic.Checked;
                     clientState.Save(stateHome);

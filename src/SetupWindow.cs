@@ -281,10 +281,10 @@ namespace HamsterClient
                 status.Text = "Получение и проверка подписи выпуска…";
                 // Redirects are not followed, so a 3xx is a non-200 answer and fails; without
                 // decompression the limits count raw response bytes.
-                using (var releaseHandler = new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false, AutomaticDecompression = DecompressionMethods.None })
-                using (var release = new HttpClient(releaseHandler))
+                using (var handler = new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false, AutomaticDecompression = DecompressionMethods.None })
+                using (var client = new HttpClient(handler))
                 {
-                    release.Timeout = TimeSpan.FromSeconds(12);
+                    client.Timeout = TimeSpan.FromSeconds(12);
                     status.Text = "Проверка адресов сервера и лицензии…";
                     var sources = new System.Collections.Generic.List<string>();
                     if (clientState.channelBytes != null)
@@ -310,8 +310,8 @@ namespace HamsterClient
                     {
                         try
                         {
-                            byte[] raw = await Fetch(release, Trust.Https(source + "/channel.json"), 32768, token);
-                            byte[] signature = await Fetch(release, Trust.Https(source + "/channel.json.sig"), 1024, token);
+                            byte[] raw = await Fetch(client, Trust.Https(source + "/channel.json"), 32768, token);
+                            byte[] signature = await Fetch(client, Trust.Https(source + "/channel.json.sig"), 1024, token);
                             string text = System.Text.Encoding.ASCII.GetString(signature).Trim();
                             newChannel = Discovery.Verify(raw, text, BuildConfig.PublicKey, clientState.channelSequence, DateTimeOffset.UtcNow, false);
                             clientState.channelSequence = newChannel.sequence;
@@ -336,16 +336,16 @@ namespace HamsterClient
                             // DefaultRequestHeaders persist across loop iterations, so the bearer
                             // token and source header from a failed source are cleared first;
                             // Remove precedes Add because Add would append a second value.
-                            release.DefaultRequestHeaders.Authorization = null;
-                            release.DefaultRequestHeaders.Remove("X-Hamster-Source");
-                            release.DefaultRequestHeaders.Add("X-Hamster-Source", source);
+                            client.DefaultRequestHeaders.Authorization = null;
+                            client.DefaultRequestHeaders.Remove("X-Hamster-Source");
+                            client.DefaultRequestHeaders.Add("X-Hamster-Source", source);
                             // The key is sent in trimmed upper-case form, the same form saved
                             // below and compared on a 403.
                             string body = new JavaScriptSerializer().Serialize(new { license = license.Text.Trim().ToUpperInvariant(), installation = clientState.installation });
                             using (var request = new HttpRequestMessage(HttpMethod.Post, Trust.Https(source + "/api/v1/activate")))
                             {
                                 request.Content = new StringContent(body, Encoding.UTF8, "application/json");
-                                using (var activation = await release.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token))
+                                using (var activation = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token))
                                 {
                                     if (activation.StatusCode != HttpStatusCode.OK)
                                     {
@@ -371,12 +371,12 @@ namespace HamsterClient
                                     clientState.entitlementSignature = response.signature;
                                     clientState.license = license.Text.Trim().ToUpperInvariant();
                                     clientState.Save(stateHome);
-                                    release.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", response.token);
+                                    client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", response.token);
                                 }
                             }
                             releaseUri = Trust.Https(source + "/stable/release.json");
-                            releaseBytes = await Fetch(release, releaseUri, 32768, token);
-                            releaseSignature = Encoding.ASCII.GetString(await Fetch(release, new Uri(releaseUri.AbsoluteUri + ".sig"), 1024, token)).Trim();
+                            releaseBytes = await Fetch(client, releaseUri, 32768, token);
+                            releaseSignature = Encoding.ASCII.GetString(await Fetch(client, new Uri(releaseUri.AbsoluteUri + ".sig"), 1024, token)).Trim();
                             break;
                         }
                         catch (OperationCanceledException) { if (token.IsCancellationRequested) { throw; } releaseBytes = null; }
@@ -405,7 +405,7 @@ namespace HamsterClient
                     Directory.CreateDirectory(sessionFolder);
                     string part = Path.Combine(sessionFolder, "setup.part");
                     status.Text = "Скачивание установщика…";
-                    using (var installer = await release.GetAsync(Trust.Https(candidate.url), HttpCompletionOption.ResponseHeadersRead, token))
+                    using (var installer = await client.GetAsync(Trust.Https(candidate.url), HttpCompletionOption.ResponseHeadersRead, token))
                     {
                         // Size is checked from the header when present and again per chunk, so a
                         // missing header still cannot exceed candidate.size.

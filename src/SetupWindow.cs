@@ -480,10 +480,10 @@ namespace HamsterClient
                 string directory = Path.Combine(stateHome, "versions", current.id);
                 Payload.Validate(directory);
                 byte[] manifestBytes = File.ReadAllBytes(Path.Combine(directory, "payload-manifest.json"));
-                PayloadManifest previous = Payload.Parse(manifestBytes);
+                PayloadManifest manifest = Payload.Parse(manifestBytes);
                 // installedSequence advances only when the installed payload matches the signed
                 // version and payload_id; a failed install leaves the next check retrying.
-                if (previous.version != verified.version || current.id != verified.payload_id) { throw new InvalidDataException("Установленный пакет не совпадает с подписанным выпуском."); }
+                if (manifest.version != verified.version || current.id != verified.payload_id) { throw new InvalidDataException("Установленный пакет не совпадает с подписанным выпуском."); }
                 clientState.installedSequence = verified.sequence;
                 clientState.Save(stateHome);
                 status.Text = "Пакет установлен. Данные сохранены в выбранной папке. Можно запустить бот.";

@@ -56,9 +56,7 @@ namespace HamsterClient
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
 
-            var title = new Label { Text = "Установка Hamster", Left = 24, Top = 20, Width = 610, Height = 35, Font = new Font("Segoe UI", 17, FontStyle.Bold) };
-            title.Left = 78;
-            title.Width = 580;
+            var title = new Label { Text = "Установка Hamster", Left = 78, Top = 20, Width = 580, Height = 35, Font = new Font("Segoe UI", 17, FontStyle.Bold) };
             Controls.Add(new PictureBox { Left = 24, Top = 18, Width = 44, Height = 44, Image = Icon.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom });
             var text = new Label { Left = 24, Top = 68, Width = 610, Height = 160, Text = "1. Введите ключ подписки, выданный автором.\r\n2. Выберите папку и скачайте пакет с сервера.\r\n\r\nВ BlueStacks: Настройки → Дополнительно → Android Debug\r\nBridge (ADB) → включить → Сохранить изменения.\r\nПосле установки нажмите «Настроить BlueStacks».\r\nМастер читает параметры без игровых нажатий." };
             var keyLabel = new Label { Left = 24, Top = 228, Width = 660, Height = 24, Text = "Ключ подписки · один месяц с первой активации" };

@@ -76,7 +76,7 @@ namespace HamsterClient {
                 // that is ignored.
                 if (completed != waitTask) { try { process.Kill(); } catch (InvalidOperationException) { } throw new IOException("Истекло время проверки BlueStacks."); }
                 // stderr is awaited only to drain it; its text is discarded.
-                var output = await stdout; string _ = await stderr;
+                var output = await stdout; await stderr;
                 // A non-zero exit or more than 32768 characters of output counts as failure.
                 if (process.ExitCode != 0 || output.Length > 32768) throw new IOException("ADB не выполнил проверку.");
                 return output.Trim();

@@ -132,7 +132,7 @@ namespace HamsterClient
                         // attribute bits marks a symlink. Each entry is capped at 2 GiB and the
                         // running total at 4 GiB.
                         if (!seen.Add(entry.FullName) || !manifest.files.TryGetValue(entry.FullName, out expected)
-                            || ((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000 || entry.Length < 0 || entry.Length > 2147483648L)
+                            || ((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000 || entry.Length < 0 || entry.Length > Trust.MaxPackage)
                             throw new InvalidDataException("Неверный состав архива.");
                         total += entry.Length;
                         if (total > 4294967296L) throw new InvalidDataException("Архив слишком большой.");

@@ -292,8 +292,8 @@ namespace HamsterClient
                             // The cached channel is re-verified against the stored sequence; any
                             // failure is ignored and the built-in server below remains as
                             // fallback.
-                            var update = Discovery.Verify(Convert.FromBase64String(clientState.channelBytes), clientState.channelSignature, BuildConfig.PublicKey, clientState.channelSequence, DateTimeOffset.UtcNow, true);
-                            sources.AddRange(update.sources);
+                            var cached = Discovery.Verify(Convert.FromBase64String(clientState.channelBytes), clientState.channelSignature, BuildConfig.PublicKey, clientState.channelSequence, DateTimeOffset.UtcNow, true);
+                            sources.AddRange(cached.sources);
                         }
                         catch (Exception) { }
                     }
